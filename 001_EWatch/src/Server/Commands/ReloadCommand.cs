@@ -1,0 +1,19 @@
+using EWatch.Models;
+using System;
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+using Array = System.Array;
+
+namespace EWatch.Server.Commands
+{
+    public class ReloadCommand : BaseCommand
+    {
+        protected override void Execute()
+        {
+            EWService.Instance.Reload();
+            this.Response("completed.");
+        }
+
+        public override string Name => "reload";
+    }
+}
