@@ -9,7 +9,7 @@ using System.Text;
 
 namespace EWatch.Utils
 {
-    public class ConfigurationV1
+    public class Configuration
     {
         private Dictionary<string, List<ActionTable>> _eventLogs;
         private Dictionary<string, List<ActionTable>> _files;
@@ -73,13 +73,13 @@ namespace EWatch.Utils
         public bool HasError { get { return _hasError; } }
         protected ILog log = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
 
-        public ConfigurationV1() : this(true)
+        public Configuration() : this(true)
         {
         }
-        public ConfigurationV1(bool load) : this(load, null)
+        public Configuration(bool load) : this(load, null)
         {
         }
-        public ConfigurationV1(bool load, string filename)
+        public Configuration(bool load, string filename)
         {
             Server = new ServerConfiguration();
 
