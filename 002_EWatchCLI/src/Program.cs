@@ -71,7 +71,6 @@ namespace EWatchCLI
                         var stream = client.GetStream();
                         stream.Write(commandData, 0, commandData.Length);
                         stream.Flush();
-                        client.Client.Shutdown(SocketShutdown.Send);
                         if (stream.CanRead)
                         {
                             string readLine;
