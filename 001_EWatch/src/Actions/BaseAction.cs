@@ -144,7 +144,7 @@ public abstract class BaseAction
         if (periodEnd.CompareTo(now) > 0)
         {
             _actionLimit.Count++;
-            return _actionLimit.Count >= _actionLimit.Times;
+            return _actionLimit.Count > _actionLimit.Times;
         }
 
         _actionLimit.Started = now;
