@@ -18,7 +18,7 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 
 as_www() {
-  (cd /usr/share/redmine && setpriv --reuid=www-data --regid=www-data --init-groups \
+  (cd /usr/share/redmine && exec setpriv --reuid=www-data --regid=www-data --init-groups \
      env HOME=/tmp REDMINE_INSTANCE=default RAILS_ENV=production REDMINE_LANG=en "$@")
 }
 cat > /tmp/ewatch-redmine-init.rb <<'RB'
