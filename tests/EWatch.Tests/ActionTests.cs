@@ -41,9 +41,8 @@ namespace EWatch.Tests
             Service.Run("'EventLog': { 'EWatchMail': [ { 'actions': [ "
                 + "{ 'type': 'smtp', 'ServerHost': '127.0.0.1:2525', 'FromAddress': 'ewatch@localhost', 'ToAddress': 'admin@localhost,ops@localhost' }, "
                 + "{ 'type': 'smtp', 'ServerHost': '127.0.0.1:2525', 'FromAddress': 'ewatch@localhost', 'ToAddress': 'ユーザー@localhost' } ] } ] }");
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eventlog"));
 
-            File.AppendAllText(Path.Combine(Path.GetTempPath(), "eventlog", "EWatchMail.log"), "Error\tMyApp\t1000\tディスクがいっぱいです " + marker + "\n");
+            Service.WriteEventLog("EWatchMail", "Error\tMyApp\t1000\tディスクがいっぱいです " + marker);
 
             string[] mail = null;
             Assert.True(Service.Eventually(() => (mail = Directory.GetFiles(MailDir).Select(File.ReadAllText)

@@ -78,6 +78,15 @@ namespace EWatch.Tests
         }
 
         /// <summary>
+        /// Appends an entry "Type\tSource\tEventId\tMessage" to the stand-in event log of that name.
+        /// </summary>
+        public static void WriteEventLog(string logName, string entry)
+        {
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eventlog"));
+            File.AppendAllText(Path.Combine(Path.GetTempPath(), "eventlog", logName + ".log"), entry + "\n");
+        }
+
+        /// <summary>
         /// A new file path in the temp folder, and its line of text with a marker of its own.
         /// </summary>
         public static string NewFile(out string marker)

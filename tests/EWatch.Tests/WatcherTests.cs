@@ -29,9 +29,8 @@ namespace EWatch.Tests
         {
             string marker = Guid.NewGuid().ToString("N");
             Service.Run("'EventLog': { 'EWatchTest': [ { 'logLevel': 'E', 'source': 'MyApp', 'eventId': 1000, 'actions': [ { 'type': 'nop' } ] } ] }");
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eventlog"));
 
-            File.AppendAllText(Path.Combine(Path.GetTempPath(), "eventlog", "EWatchTest.log"), "Error\tMyApp\t1000\tDisk full " + marker + "\n");
+            Service.WriteEventLog("EWatchTest", "Error\tMyApp\t1000\tDisk full " + marker);
 
             Assert.True(NopRan("\"Name\":\"EWatchTest\"", "\"Source\":\"MyApp\"", "\"Code\":1000", "\"Level\":\"E\"", "\"Message\":\"Disk full " + marker));
         }

@@ -55,7 +55,6 @@ namespace EWatch.Utils
 
         public void Send(string subject, string body, MailAddress from, MailAddress[] to, MailAddress[] cc, MailAddress[] bcc, bool urgent)
         {
-            to = to ?? new MailAddress[0];
             cc = cc ?? new MailAddress[0];
             _client = new TcpClient(_host, _port);
             _stream = _client.GetStream();
