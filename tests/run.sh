@@ -17,9 +17,9 @@ apt-get install -y -q --no-install-recommends python3-aiosmtpd redmine redmine-s
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 
-as_www() {
-  (cd /usr/share/redmine && exec setpriv --reuid=www-data --regid=www-data --init-groups \
-     env HOME=/tmp REDMINE_INSTANCE=default RAILS_ENV=production REDMINE_LANG=en "$@")
+as_www() { # called in a subshell only: it becomes the command, so that $! is the server's pid
+  cd /usr/share/redmine && exec setpriv --reuid=www-data --regid=www-data --init-groups \
+     env HOME=/tmp REDMINE_INSTANCE=default RAILS_ENV=production REDMINE_LANG=en "$@"
 }
 cat > /tmp/ewatch-redmine-init.rb <<'RB'
 Setting.rest_api_enabled = '1'
