@@ -55,7 +55,7 @@ namespace EWatch.Watchers
                 {
                     ReadAppended();
                 }
-                catch (IOException e)
+                catch (Exception e)
                 {
                     log.Warn("cannot read " + _file.File, e);
                 }
