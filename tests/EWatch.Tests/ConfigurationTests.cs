@@ -44,6 +44,7 @@ namespace EWatch.Tests
             Configuration config = Load(@"{ 'Syslog': { '514': [ { 'actions': [
                 { 'type': 'smtp', 'ServerHost': 'mail' },
                 { 'type': 'slack', 'URL': 'http://x', 'Attachments': '{not json' },
+                { 'type': 'slack', 'URL': 'http://x', 'Attachments': [ { 'color': 'danger' } ] },
                 { 'type': 'nosuch' },
                 { 'type': 'nop' } ] } ] } }");
 

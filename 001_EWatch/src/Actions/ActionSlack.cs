@@ -28,7 +28,7 @@ namespace EWatch.Actions {
 				log.Error("Token is not specified.");
 				return false;
 			}
-			if (!Util.IsNullOrEmpty(this.Attachments) && JsonUtil.Parse(this.Attachments) == null) {
+			if (!Util.IsNullOrEmpty(this.Attachments) && !(JsonUtil.Parse(this.Attachments) is JObject)) {
 				log.Error("Attachments is invalid.");
 				return false;
 			}
