@@ -42,12 +42,13 @@ namespace EWatch.Utils
 
         private void AppendAscii(string value)
         {
+            bool open = _encode && !value.StartsWith(EncodePrefix);
             if (_stringBuilder.Length + value.Length + (_encode ? EncodeSuffix.Length : 0) > MaxCharsInLine)
             {
-                _stringBuilder.Append(_encode ? EncodeSuffix : string.Empty);
+                _stringBuilder.Append(open ? EncodeSuffix : string.Empty);
                 Flush();
                 _stringBuilder.Append(" ");
-                _stringBuilder.Append(_encode ? EncodePrefix : string.Empty);
+                _stringBuilder.Append(open ? EncodePrefix : string.Empty);
             }
             _stringBuilder.Append(value);
         }
