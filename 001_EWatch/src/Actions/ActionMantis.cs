@@ -22,11 +22,11 @@ namespace EWatch.Actions {
 		#endregion
 
 		#region Public Methods
-		public override void Execute(LogData param) {
+		public override void Execute(LogData data) {
 			DoLogin();
 			string projectId = GetProjectID();
 			SetProjectID(projectId);
-			Report(projectId, param.Message, GetDescription(param));
+			Report(projectId, data.Message, GetDescription(data));
 		}
 		public override bool Validate() {
 			if (Util.IsNullOrEmpty(BaseUrl)) {
@@ -82,14 +82,14 @@ namespace EWatch.Actions {
 			Match match = Regex.Match(content, @"name=""bug_report_token"" value=""([^""]*)""");
 			if (match != null) {
 				string token = match.Groups[1].Value;
-				var b = new Dictionary<string,string>() {
+				var form = new Dictionary<string,string>() {
 								{"bug_report_token", token},
 								{"project_id", projectId},
 								{"category_id", "1"},
 								{"summary", summary},
 								{"description", description},
 							};
-				this.Request("bug_report.php", b);
+				this.Request("bug_report.php", form);
 			} else {
 				throw new Exception(string.Format("Cannot report. projectID={0}.", projectId));
 			}

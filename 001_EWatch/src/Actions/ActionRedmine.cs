@@ -73,8 +73,8 @@ namespace EWatch.Actions {
 			JArray issues = json["issues"] as JArray;
 			if (issues != null) {
 				foreach (JToken issue in issues) {
-					string user = issue["subject"].ToString();
-					if (subject.Equals(user)) {
+					string issueSubject = issue["subject"].ToString();
+					if (subject.Equals(issueSubject)) {
 						return true;
 					}
 				}

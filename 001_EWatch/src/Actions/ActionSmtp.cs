@@ -17,11 +17,11 @@ namespace EWatch.Actions {
 				return string.Format("{0}:{1}", _serverHost, _serverPort);
 			}
 			set {
-				var ss = value.Split(':');
-				this._serverHost = ss[0];
+				var parts = value.Split(':');
+				this._serverHost = parts[0];
 				this._serverPort = 25;
-				if (2 <= ss.Length) {
-					int.TryParse(ss[1], out this._serverPort);
+				if (2 <= parts.Length) {
+					int.TryParse(parts[1], out this._serverPort);
 				}
 			}
 		}
@@ -73,11 +73,11 @@ namespace EWatch.Actions {
 					buf.AppendFormat("source: {0}\r\n", data.Source);
 				}
 				buf.AppendFormat("{0}\r\n", data.Message);
-				string target = string.Format("[{0}] {1}", data.HostName, data.Message);
+				string title = string.Format("[{0}] {1}", data.HostName, data.Message);
 				if (!string.IsNullOrEmpty(data.Name)) {
-					target = string.Format("[{0}]{1}", data.Name, target);
+					title = string.Format("[{0}]{1}", data.Name, title);
 				}
-				this.Send(GetSubject(target), buf.ToString(), data.Level=="E");
+				this.Send(GetSubject(title), buf.ToString(), data.Level=="E");
 			}
 		}
 		#endregion

@@ -31,13 +31,13 @@ namespace EWatch.Actions {
 			string message = string.Format("<{0}>{1} {2} {3}",
 						GetPriorityNumber(data.Level), GetTimestampString(data.TimeStamp), data.HostName, data.Message);
 			log.DebugFormat("send message=[{0}]", message);
-			byte[] ss = Encoding.UTF8.GetBytes(message);
-			UdpClient udpc = new UdpClient();
+			byte[] bytes = Encoding.UTF8.GetBytes(message);
+			UdpClient udpClient = new UdpClient();
 			IPAddress[] ips = Dns.GetHostAddresses(this.RemoteHost);
 			if (0 < ips.Length) {
 				foreach (IPAddress ip in ips) {
 					if (ip.AddressFamily == AddressFamily.InterNetwork) {
-						udpc.Send(ss, ss.Length, new IPEndPoint(ip, 514));
+						udpClient.Send(bytes, bytes.Length, new IPEndPoint(ip, 514));
 						return;
 					}
 				}
@@ -48,21 +48,21 @@ namespace EWatch.Actions {
 
 		#region Private Methods
 		private int GetPriorityNumber(string level) {
-			int leveln = 0;
+			int severity = 0;
 			if (!Util.IsNullOrEmpty(level)) {
 				switch(level[0]) {
 				case 'E':
-					leveln = 3;
+					severity = 3;
 					break;
 				case 'W':
-					leveln = 4;
+					severity = 4;
 					break;
 				case 'I':
-					leveln = 6;
+					severity = 6;
 					break;
 				}
 			}
-			return (1 * 8) + leveln;
+			return (1 * 8) + severity;
 		}
 		private string GetTimestampString(DateTime? timestamp) {
 			if (timestamp != null) {
