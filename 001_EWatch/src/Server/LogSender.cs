@@ -5,7 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text;
-using Array = System.Array;
 
 namespace EWatch.Server
 {
@@ -84,7 +83,7 @@ namespace EWatch.Server
                         }
                         catch (Exception exp)
                         {
-                            Instance.log.Debug($"Send error.", exp);
+                            Instance.log.Debug("Send error.", exp);
                             Instance.log.InfoFormat("Send error. : {0}", clientName);
                             Instance.streams.TryRemove(stream, out _);
                         }

@@ -68,7 +68,7 @@ namespace EWatch.Server.Commands
             if (!string.IsNullOrEmpty(parameters))
             {
                 var json = JsonUtil.Parse(parameters);
-                var result = JsonUtil.Get(json, this.GetType(), this);
+                JsonUtil.Get(json, this.GetType(), this);
             }
 
             this.Validate();

@@ -2,7 +2,6 @@ using EWatch.Models;
 using log4net;
 using System;
 using System.Net.Sockets;
-using Array = System.Array;
 using System.Linq;
 using EWatch.Utils;
 
@@ -36,8 +35,8 @@ namespace EWatch.Server.Commands
                 }
                 catch (Exception exp)
                 {
-                    var socketExp = exp.InnerException as System.Net.Sockets.SocketException;
-                    if (socketExp != null && socketExp.SocketErrorCode == System.Net.Sockets.SocketError.TimedOut)
+                    var socketExp = exp.InnerException as SocketException;
+                    if (socketExp != null && socketExp.SocketErrorCode == SocketError.TimedOut)
                     {
                         continue;
                     }

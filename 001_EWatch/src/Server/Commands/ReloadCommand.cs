@@ -2,7 +2,6 @@ using EWatch.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
-using Array = System.Array;
 
 namespace EWatch.Server.Commands
 {
