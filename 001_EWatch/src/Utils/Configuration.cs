@@ -123,12 +123,10 @@ namespace EWatch.Utils
 
         private string ReadJson()
         {
-            string json = null;
             using (StreamReader sr = new StreamReader(new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                json = sr.ReadToEnd();
+                return sr.ReadToEnd();
             }
-            return json;
         }
 
         private void ParseJson(string json)
