@@ -57,7 +57,7 @@ namespace EWatchCLI
 
         void Execute(string[] commandLine)
         {
-            var logs = new List<string>();
+            var errors = new List<string>();
             var commandData = Encoding.UTF8.GetBytes(string.Join(' ', commandLine) + "\r\n");
             var client = new TcpClient();
             var addresses = Dns.GetHostAddresses(host);
@@ -78,7 +78,7 @@ namespace EWatchCLI
                             {
                                 if (readLine.ToLower().Contains("[error]"))
                                 {
-                                    logs.Add(readLine);
+                                    errors.Add(readLine);
                                 }
                                 else
                                 {
@@ -87,9 +87,9 @@ namespace EWatchCLI
                             }
                         }
                         client.Close();
-                        if (logs.Count > 0)
+                        if (errors.Count > 0)
                         {
-                            throw new Exception(string.Join('\n', logs.ToArray()));
+                            throw new Exception(string.Join('\n', errors.ToArray()));
                         }
                         return;
                     }
@@ -98,7 +98,7 @@ namespace EWatchCLI
             throw new Exception("Invalid destination address");
         }
 
-        string ReadLine(System.IO.Stream stream)
+        string ReadLine(Stream stream)
         {
             using (var memory = new MemoryStream())
             {

@@ -25,11 +25,11 @@ namespace EWatchCLI.Args
                     if (attributes != null && attributes.Length > 0)
                     {
                         var optionAttr = attributes[0];
-                        var tmp = new OptionAndProperty() { Option = optionAttr, PropertyInfo = property };
-                        result.Add(optionAttr.GetShortName(), tmp);
+                        var optionAndProperty = new OptionAndProperty() { Option = optionAttr, PropertyInfo = property };
+                        result.Add(optionAttr.GetShortName(), optionAndProperty);
                         if (optionAttr.LongName != null)
                         {
-                            result.Add(optionAttr.GetLongName(), tmp);
+                            result.Add(optionAttr.GetLongName(), optionAndProperty);
                         }
                     }
                 }
@@ -54,9 +54,9 @@ namespace EWatchCLI.Args
 
                 if (options.ContainsKey(arg))
                 {
-                    var tmp = options[arg];
-                    var value = (object)false;
-                    if (tmp.Option.HasArg)
+                    var optionAndProperty = options[arg];
+                    object value;
+                    if (optionAndProperty.Option.HasArg)
                     {
                         if (i + 1 >= args.Length)
                         {
@@ -71,7 +71,7 @@ namespace EWatchCLI.Args
 
                     try
                     {
-                        tmp.PropertyInfo.SetValue(obj, Convert.ChangeType(value, tmp.PropertyInfo.PropertyType));
+                        optionAndProperty.PropertyInfo.SetValue(obj, Convert.ChangeType(value, optionAndProperty.PropertyInfo.PropertyType));
                     }
                     catch (Exception)
                     {
